@@ -107,7 +107,8 @@ namespace Mimera.Common.Installation
             Deprecated,
             ControlSoftware,
             Application,
-            Unknown
+            Unknown,
+            Patch
         }
     }
 }

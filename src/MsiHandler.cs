@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using Mimera.Common.Installation.ConfigFile;
 
 namespace Mimera.Common.Installation
 {

@@ -1,4 +1,3 @@
-using Mimera.Common.MonadScripting;
 using System;
 
 namespace Mimera.Common.Installation.SoftwareSpecific

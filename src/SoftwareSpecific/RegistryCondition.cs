@@ -1,4 +1,3 @@
-using Mimera.Common.MonadScripting;
 using Microsoft.Win32;
 using System;
 
