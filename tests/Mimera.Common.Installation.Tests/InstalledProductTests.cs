@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Microsoft.Win32;
 using Mimera.Common.Installation.SoftwareSpecific;
 using Xunit;
@@ -20,7 +23,12 @@ namespace Mimera.Common.Installation.Tests
 
         public void Dispose()
         {
-            Registry.LocalMachine.DeleteSubKeyTree(DeploymentHandler.RegistryUninstallKey + TestProductCode, false);
+            foreach (string productCode in InstallationHelper.GetRemoteDeploymentServiceProductCodes()
+                .Concat(InstallationHelper.GetUNICORNClientProductCodes()).Concat(new[] { TestProductCode }))
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(DeploymentHandler.RegistryUninstallKey + productCode, false);
+            }
+
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Classes\Installer\UpgradeCodes\" + PackedTestUpgradeCode, false);
             mFolder.Dispose();
         }
@@ -46,6 +54,39 @@ namespace Mimera.Common.Installation.Tests
             Assert.Equal(mFolder.Path, DeploymentHandler.GetInstallPath(TestUpgradeCode));
             Assert.Equal(TestProductCode, InstallationUtilities.GetProductCodeFromUpgradeCode(TestUpgradeCode));
             Assert.Equal(new Version(7, 3, 0, 12), InstallationUtilities.GetInstalledVersion(TestProductCode));
+        }
+
+        [Fact]
+        public void ProductCodesAreTriedInOrderSkippingProductsWhoseFolderIsGone()
+        {
+            List<string> productCodes = InstallationHelper.GetRemoteDeploymentServiceProductCodes();
+            Assert.Equal("", InstallationHelper.GetRemoteDeploymentServiceInstallDir());
+            Assert.Equal("", InstallationHelper.GetRemoteDeploymentServiceInstallDirBin());
+
+            string older = Path.Combine(mFolder.Path, "older");
+            Directory.CreateDirectory(older);
+            WriteProduct(productCodes[0], "3.0.0.1", Path.Combine(mFolder.Path, "gone"));
+            WriteProduct(productCodes[2], "1.7.0.29", older);
+            Assert.Equal(older, InstallationHelper.GetRemoteDeploymentServiceInstallDir());
+            Assert.Equal(Path.Combine(older, "bin"), InstallationHelper.GetRemoteDeploymentServiceInstallDirBin());
+
+            WriteProduct(productCodes[1], "2.0.0.9", mFolder.Path);
+            Assert.Equal(mFolder.Path, InstallationHelper.GetRemoteDeploymentServiceInstallDir());
+        }
+
+        [Fact]
+        public void InstallationInformationGivesTheFirstInstalledVersion()
+        {
+            Assert.False(InstallationHelper.GetUNICORNClientInstallationInformation(out string installDir, out Version version, true));
+            Assert.Equal("", installDir);
+            Assert.Null(version);
+
+            List<string> productCodes = InstallationHelper.GetUNICORNClientProductCodes();
+            WriteProduct(productCodes[productCodes.Count - 1], "not a version", "/nowhere");
+            WriteProduct(productCodes[1], "7.1.0.2", mFolder.Path);
+            Assert.True(InstallationHelper.GetUNICORNClientInstallationInformation(out installDir, out version));
+            Assert.Equal(mFolder.Path, installDir);
+            Assert.Equal(new Version(7, 1, 0, 2), version);
         }
     }
 }
