@@ -200,5 +200,32 @@ namespace Mimera.Common.Installation.Tests
             Assert.Empty(mHandler.GetComboBoxData(IntPtr.Zero, "SERVER", out error));
             Assert.StartsWith("ERROR:", error);
         }
+
+        [Fact]
+        public void TemporaryFolderIsMadePerProductAndDeleted()
+        {
+            string folder = mHandler.GetTempFolderForInstallation();
+            Assert.True(Directory.Exists(folder));
+            Assert.EndsWith(" 1.0.0", folder);
+            File.WriteAllText(Path.Combine(folder, "data.txt"), "x");
+
+            Assert.True(mHandler.DeleteTempInstallationFolder(out string message));
+            Assert.Equal("Deleted Custom Action Data in folder: " + folder, message);
+            Assert.False(Directory.Exists(folder));
+        }
+
+        [Fact]
+        public void SettingsAreReadFromTheProductsIniFile()
+        {
+            Assert.Equal("", mHandler.GetValueFromMsiConfigFile("Server", mProductName));
+            WriteIniFile("; settings\n# more\n[Setup]\n\n  server = db1  \nSERVER=db2\n");
+
+            Assert.Equal("db1", mHandler.GetValueFromMsiConfigFile("Server", mProductName));
+            Assert.Equal("db1", MsiHandler.GetValueFromConfigFile("SERVER", " " + mProductName + " "));
+            Assert.Equal("", MsiHandler.GetValueFromConfigFile("Missing", mProductName));
+
+            WriteIniFile("server=db1\nno equals sign\n");
+            Assert.Equal("", MsiHandler.GetValueFromConfigFile("server", mProductName));
+        }
     }
 }
