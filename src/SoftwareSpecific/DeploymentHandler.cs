@@ -602,7 +602,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                     return;
                 }
 
-                string[] lProcessPictureFiles = { "GenClient.dll", "OLExpress.dll", "GenBrokerDlg.dll", "GenClientWrapper.dll", "LoginActiveX.dll", "MFC42.dll", "TagBrowser.dll", "TraceWorX.dll" };
+                string[] lProcessPictureFiles = { "GenClient.dll", "OLExpress.dll", "GenBrokerDlg.dll", "GenClientWrapper.dll", "LoginActiveX.dll", "MFC42.dll", "TagBrowser.dll", "TraceWorX.dll", "LoginActiveX.dll" };
 
                 foreach (string lFile in lProcessPictureFiles)
                 {

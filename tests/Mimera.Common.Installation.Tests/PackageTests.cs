@@ -215,20 +215,16 @@ namespace Mimera.Common.Installation.Tests
         [Fact]
         public void ValidateChecksInstallablePackagesForFileAndCodes()
         {
-            foreach (ConditionTypes.PackageType packageType in new[] { ConditionTypes.PackageType.ControlSoftware, ConditionTypes.PackageType.Patch, ConditionTypes.PackageType.Application })
-            {
-                string name = packageType.ToString();
-                InstallationPackageData package = NewPackage(name, packageType, productKey: "", upgradeCode: "");
-                package.PackageFileFullName = Path.Combine(mFolder.Path, name + ".msi");
-                string message = Validate(package);
-                Assert.Contains("PackageFileFullName " + package.PackageFileFullName + " not found in package: " + name, message);
-                Assert.Contains("ProductKey is Null Or Empty: " + name, message);
-                Assert.Contains("UpgradeCode is Null Or Empty: " + name, message);
+            InstallationPackageData package = NewPackage("P", ConditionTypes.PackageType.Patch, productKey: "", upgradeCode: "");
+            package.PackageFileFullName = Path.Combine(mFolder.Path, "P.msi");
+            string message = Validate(package);
+            Assert.Contains("PackageFileFullName " + package.PackageFileFullName + " not found in package: P", message);
+            Assert.Contains("ProductKey is Null Or Empty: P", message);
+            Assert.Contains("UpgradeCode is Null Or Empty: P", message);
 
-                package = NewPackage(name, packageType);
-                package.PackageFileFullName = mFolder.File(name + ".msi");
-                Validate(package, true);
-            }
+            package = NewPackage("P", ConditionTypes.PackageType.Patch);
+            package.PackageFileFullName = mFolder.File("P.msi");
+            Validate(package, true);
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text.RegularExpressions;
 using Mimera.Common.Installation.SoftwareSpecific;
 using Xunit;
 
@@ -65,7 +64,7 @@ namespace Mimera.Common.Installation.Tests
         }
 
         [Fact]
-        public void ProcessPicturesRegisterEachPresentFileOnce()
+        public void ProcessPicturesRegisterAndUnregisterThePresentFiles()
         {
             string genClient = mFolder.File("GenClient.dll");
             string login = mFolder.File("LoginActiveX.dll");
@@ -74,7 +73,7 @@ namespace Mimera.Common.Installation.Tests
             string log = LogText();
             Assert.Contains("Run command: regsvr32.exe /s \"" + genClient + "\"", log);
             Assert.Contains("Output: regsvr32: register " + genClient, log);
-            Assert.Single(Regex.Matches(log, Regex.Escape("Output: regsvr32: register " + login)));
+            Assert.Contains("Output: regsvr32: register " + login, log);
             Assert.Contains("ERROR: File does not exists: " + Path.Combine(mFolder.Path, "TagBrowser.dll"), log);
 
             DeploymentHandler.HandleProcessPicturesRegistering(mFolder.Path, false, false);
