@@ -418,12 +418,11 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                 string rtuVersionToCompare;
 
                 // A comparison of Unknown writes empty strings for both fields, so the version to
-                // compare is dropped even if it is set. When the comparison is set,
-                // RtuVersionToCompare must not be null, or ToString throws.
+                // compare is dropped even if it is set. A null RtuVersionToCompare is left out.
                 if (installationPackage.RtuVersionComparison != ConditionTypes.InstallationPackageRtuVersionComparison.Unknown)
                 {
                     rtuVersionComparison = installationPackage.RtuVersionComparison.ToString();
-                    rtuVersionToCompare = installationPackage.RtuVersionToCompare.ToString();
+                    rtuVersionToCompare = installationPackage.RtuVersionToCompare?.ToString();
                 }
                 else
                 {
@@ -451,7 +450,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                                                 installationPackage.PackageName,
                                                 installationPackage.PackageFileName,
                                                 installationPackage.ProductKey,
-                                                installationPackage.Version.ToString(),
+                                                installationPackage.Version?.ToString(),
                                                 installationPackage.InstallerFileName,
                                                 installationPackage.InstallArguments,
                                                 installationPackage.UninstallArguments,
@@ -512,8 +511,13 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                 }
 
                 // Every package adds its own certificate row, but Read uses only the first one.
-                // Any certificates after the first are lost when the file is read back.
-                // CertificateInfo must not be null here.
+                // Any certificates after the first are lost when the file is read back. A package
+                // without a CertificateInfo, as read from a file with no certificate, adds none.
+                if (installationPackage.CertificateInfo == null)
+                {
+                    continue;
+                }
+
                 var certificateRow = installationPackageInfo.Certificate
                                             .AddCertificateRow(
                                                 installationPackage.CertificateInfo.Pem,
@@ -530,10 +534,6 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                                                extraCertificateInfo.Subject,
                                                extraCertificateInfo.Issuer
                                                );
-
-                    // Each extra certificate is disposed right after its row is written, so after
-                    // Write the package's extra certificates can no longer be used.
-                    extraCertificateInfo.Dispose();
                 }
             }
 
@@ -699,9 +699,9 @@ namespace Mimera.Common.Installation.SoftwareSpecific
         {
             var installationPackages = new List<InstallationPackageData>();
 
-            // The file's certificate is read once, before the loop, and only the first package row
-            // receives it. Any exception in the loop is swallowed, so the caller gets the packages
-            // built up to the failing row and no error.
+            // The file's certificate is read before the loop for the first package row, and each
+            // later row reads its own copy. An exception in the loop is logged, and the caller gets
+            // the packages built up to the failing row.
             CertificateInfo certificateInfo = ReadCertificateInfo(installationPackageInfo);
             InstallationPackageData data = null;
 
@@ -884,14 +884,14 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                                                 packageIntegrityCheckFileName,
                                                 packageType,
                                                 encryptedHash,
-                                                certificateInfo,
+                                                certificateInfo ?? ReadCertificateInfo(installationPackageInfo),
                                                 commitId,
                                                 waitForWuProcesses,
                                                 upgradeCode);
 
-                    // Ownership of the shared certificate passes to the first package built.
+                    // Ownership of the certificate read first passes to the first package built.
                     // Clearing the local keeps the finally block from disposing it, and later rows
-                    // get a null certificate.
+                    // read their own copy.
                     certificateInfo = null;
 
                     // The package file name is taken relative to the folder that holds the
@@ -904,12 +904,16 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                     installationPackages.Add(data);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Only the package whose reading failed is disposed here. Packages already added
-                // to the list are returned as they are, and if the failure came before the
-                // constructor, data still points to the previous, already added package.
-                data?.Dispose();
+                Log.Error("ERROR: Failed to read installation package. " + ex.Message);
+
+                // Only a package whose reading failed before it was added is disposed here.
+                // Packages already added to the list are returned as they are.
+                if (!installationPackages.Contains(data))
+                {
+                    data?.Dispose();
+                }
             }
             finally
             {

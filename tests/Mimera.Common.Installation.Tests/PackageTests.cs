@@ -5,6 +5,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using log4net.Appender;
+using log4net.Config;
 using Microsoft.Win32;
 using Mimera.Common.Installation.DataSets;
 using Mimera.Common.Installation.IntegrityCheck;
@@ -99,20 +101,45 @@ namespace Mimera.Common.Installation.Tests
             return message;
         }
 
-        [Fact]
-        public void OnlyTheFirstPackageReadGetsTheCertificate()
+        private string WriteSignedPackages(params string[] names)
         {
             string file = Path.Combine(mFolder.Path, "packages.cfg");
             var signer = new X509Certificate2(mCertificates.SignerPfx, TestCertificates.PfxPassword);
             var certificateInfo = new CertificateInfo(signer);
             certificateInfo.AddExtraCertificateInfo(mCertificates.Root.Issuer, File.ReadAllText(mCertificates.RootPem), mCertificates.Root.Subject);
-            InstallationPackageFactory.Write(file, new List<InstallationPackageData> { NewPackage("First", certificateInfo: certificateInfo), NewPackage("Second") });
+            InstallationPackageFactory.Write(file, names.Select(name => NewPackage(name, certificateInfo: certificateInfo)).ToList());
+            // Write leaves the caller's certificates usable.
+            Assert.NotNull(certificateInfo.GetExtraCertificateInfos().Single().Certificate);
+            return file;
+        }
+
+        [Fact]
+        public void EveryPackageReadGetsTheCertificateAndWritesBack()
+        {
+            string file = WriteSignedPackages("First", "Second");
 
             List<InstallationPackageData> read = InstallationPackageFactory.Read(file);
 
             Assert.Equal(TestCertificates.SignerSubject, read[0].CertificateInfo.Certificate.Subject);
             Assert.Equal(TestCertificates.RootSubject, read[0].CertificateInfo.GetExtraCertificateInfos().Single().Certificate.Subject);
-            Assert.Null(read[1].CertificateInfo);
+            Assert.Equal(TestCertificates.SignerSubject, read[1].CertificateInfo.Certificate.Subject);
+            Assert.True(read[1].VerifyEncryptedHash());
+            InstallationPackageFactory.Write(file, read);
+            Assert.Equal(2, InstallationPackageFactory.Read(file).Count);
+        }
+
+        [Fact]
+        public void AFailingPackageRowIsLoggedAndTheEarlierPackagesStayUsable()
+        {
+            var appender = new MemoryAppender();
+            BasicConfigurator.Configure(appender);
+            string file = WriteSignedPackages("First", "Second");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<PackageName>Second</PackageName>", ""));
+
+            InstallationPackageData first = InstallationPackageFactory.Read(file).Single();
+
+            Assert.True(first.VerifyEncryptedHash());
+            Assert.Contains(appender.GetEvents(), e => e.RenderedMessage.StartsWith("ERROR: Failed to read installation package. "));
         }
 
         [Fact]
@@ -166,6 +193,10 @@ namespace Mimera.Common.Installation.Tests
             string file = Path.Combine(mFolder.Path, "merged.cfg");
             merged.WriteXml(file);
             Assert.Equal(new Version(2, 5, 0, 0), InstallationPackageFactory.Read(file)[1].Version);
+
+            // Packages read without a version or a certificate write back.
+            InstallationPackageFactory.Write(file, InstallationPackageFactory.Read(file));
+            Assert.Null(InstallationPackageFactory.Read(file)[0].Version);
         }
 
         [Fact]
