@@ -1702,13 +1702,19 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                 XmlReaderSettings lSettings = new XmlReaderSettings() { XmlResolver = null };
                 // Disable XXE
                 XmlReader lReader = XmlReader.Create(lFileReader, lSettings);
-                lDoc.Load(lReader);
-                lReader.Close();
-                // The stream must be closed before Save below, which reopens the same path for
-                // writing.
-                lFileReader.Close();
-                lReader.Dispose();
-                lFileReader.Dispose();
+                try
+                {
+                    lDoc.Load(lReader);
+                }
+                finally
+                {
+                    lReader.Close();
+                    // The stream is closed, also when the load fails, before Save below reopens
+                    // the same path for writing.
+                    lFileReader.Close();
+                    lReader.Dispose();
+                    lFileReader.Dispose();
+                }
 
                 XmlNodeList lToSetCollection = lDoc.SelectNodes("/configuration/appSettings/add[@key='" + theKey + "']");
 
@@ -1760,11 +1766,17 @@ namespace Mimera.Common.Installation.SoftwareSpecific
             XmlReaderSettings lSettings = new XmlReaderSettings() { XmlResolver = null };
             // Disable XXE
             XmlReader lReader = XmlReader.Create(lFileReader, lSettings);
-            lDoc.Load(lReader);
-            lReader.Close();
-            lFileReader.Close();
-            lReader.Dispose();
-            lFileReader.Dispose();
+            try
+            {
+                lDoc.Load(lReader);
+            }
+            finally
+            {
+                lReader.Close();
+                lFileReader.Close();
+                lReader.Dispose();
+                lFileReader.Dispose();
+            }
 
             XmlNodeList lToSetCollection = lDoc.SelectNodes("/configuration/appSettings/add[@key='" + theKey + "']");
 
@@ -1819,11 +1831,17 @@ namespace Mimera.Common.Installation.SoftwareSpecific
             XmlReaderSettings lSettings = new XmlReaderSettings() { XmlResolver = null };
             // Disable XXE
             XmlReader lReader = XmlReader.Create(lFileReader, lSettings);
-            _doc.Load(lReader);
-            lReader.Close();
-            lFileReader.Close();
-            lReader.Dispose();
-            lFileReader.Dispose();
+            try
+            {
+                _doc.Load(lReader);
+            }
+            finally
+            {
+                lReader.Close();
+                lFileReader.Close();
+                lReader.Dispose();
+                lFileReader.Dispose();
+            }
 
             XmlNodeList nodeList = _doc.SelectNodes("/configuration/appSettings/add[@key='" + theKey + "']");
 
