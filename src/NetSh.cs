@@ -263,9 +263,8 @@ namespace Mimera.Common.Installation
 
                 LogFile.Out(message);
 
-                // Only the "Error: 183" text or the -1 sentinel count as failure. Any other exit
-                // code from netsh is treated as success.
-                if ((!message.Contains("Error: 183")) && (exitCode != -1)) // -1: process terminated or has already exited
+                // Only exit code 0 without the "Error: 183" text counts as success.
+                if ((!message.Contains("Error: 183")) && (exitCode == 0)) // any other code is a failure; -1: process terminated or has already exited
                 {
                     isUnbindSuccessful = true;
                 }
@@ -304,7 +303,7 @@ namespace Mimera.Common.Installation
 
                 LogFile.Out(message);
 
-                if ((!message.Contains("Error: 183")) && (exitCode != -1)) // -1: process terminated or has already exited
+                if ((!message.Contains("Error: 183")) && (exitCode == 0)) // any other code is a failure; -1: process terminated or has already exited
                 {
                     isBindSuccessful = true;
                 }
@@ -338,7 +337,7 @@ namespace Mimera.Common.Installation
                 // when the run fails, the result stays empty.
                 if ((message.Contains("SSL Certificate bindings")) && (exitCode != -1)) // -1: process terminated or has already exited
                 {
-                    var result = new Regex(@"(\b(([0-9].[0-9].[0-9].[0-9]:" + aPort.ToString() + ")))");
+                    var result = new Regex(@"(\b(([0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}:" + aPort.ToString() + @")\b))");
                     reservation = result.Match(message).Value;
                 }
             }
@@ -387,7 +386,7 @@ namespace Mimera.Common.Installation
 
                 LogFile.Out(message);
 
-                if ((!message.Contains("Error: 183")) && (exitCode != -1)) // -1: process terminated or has already exited
+                if ((!message.Contains("Error: 183")) && (exitCode == 0)) // any other code is a failure; -1: process terminated or has already exited
                 {
                     isBindSuccessful = true;
                 }
@@ -420,7 +419,7 @@ namespace Mimera.Common.Installation
 
                 LogFile.Out(message);
 
-                if ((!message.Contains("Error: 183")) && (exitCode != -1)) // -1: process terminated or has already exited
+                if ((!message.Contains("Error: 183")) && (exitCode == 0)) // any other code is a failure; -1: process terminated or has already exited
                 {
                     isUnbindSuccessful = true;
                 }
