@@ -22,8 +22,8 @@ namespace Mimera.Common.Installation
         /// <summary>
         /// Appends a config file name to the ones already stored on the row, joined by ", ".
         /// Because of the Contains check, a name that already holds a comma replaces the stored
-        /// list instead of being appended. The same file is appended again on each call, so
-        /// duplicates can build up.
+        /// list instead of being appended. A name already in the stored list is not appended
+        /// again.
         /// </summary>
         private static string AddConfigFile(string configFile, DataSets.DsCommandArguments.ArgListRow row)
         {
@@ -36,6 +36,10 @@ namespace Mimera.Common.Installation
             // empty stored value just yields configFile.
             if(!string.IsNullOrEmpty(cf) && !configFile.Contains(","))
             {
+                if (System.Array.Exists(cf.Split(','), f => f.Trim().Equals(configFile, System.StringComparison.OrdinalIgnoreCase)))
+                {
+                    return cf;
+                }
                 return (cf + ", " + configFile);
             }
             return configFile;
@@ -205,7 +209,7 @@ namespace Mimera.Common.Installation
         }
         /// <summary>
         /// Builds the argument string for the logging step. Most values are wrapped in quotes, but
-        /// REPORT_FILE_NAME and INSTALLMODE are not, so a space in those splits the argument.
+        /// INSTALLMODE is not, so a space in it splits the argument.
         /// Quotes inside a value are not escaped. The installation report switch is added only when
         /// its name is not blank.
         /// </summary>
@@ -224,11 +228,11 @@ namespace Mimera.Common.Installation
                 installation_report = " -INSTALLATION_REPORT_FILE_NAME \"" + installationReportFileName + "\"";
             }
             // Example: ("m.log", "C:\L", "r.txt", "ca.dat", "", "Full", 42) gives -LOGFILENAME
-            // "m.log" -TARGETDIR "C:\L" -REPORT_FILE_NAME r.txt -MSI_CA_DATA_FILE_NAME "ca.dat"
+            // "m.log" -TARGETDIR "C:\L" -REPORT_FILE_NAME "r.txt" -MSI_CA_DATA_FILE_NAME "ca.dat"
             // -INSTALLMODE Full -MSI_PROCESS_PID "42".
             return "-LOGFILENAME \"" + msiLogFileName + "\" "
                    + "-TARGETDIR \"" + logFolder + "\" "
-                   + "-REPORT_FILE_NAME " + reportFileName + " "
+                   + "-REPORT_FILE_NAME \"" + reportFileName + "\" "
                    + "-MSI_CA_DATA_FILE_NAME \"" + customActionDataFileName + "\""
                    + installation_report + " "
                    + "-INSTALLMODE " + installMode + " "

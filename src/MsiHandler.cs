@@ -188,7 +188,7 @@ namespace Mimera.Common.Installation
 
             if (string.IsNullOrEmpty(msiLogFileName))
             {
-                // The newest MSI*.log in the temp folder is used as it stands, without the _ext
+                // The log is named after the newest MSI*.log in the temp folder, with the _ext
                 // suffix.
                 var newestMsiLogFile =
                     FileAndDirectoryHandler.GetNewestFile(
@@ -196,7 +196,7 @@ namespace Mimera.Common.Installation
                         "MSI*.log", SearchOption.TopDirectoryOnly);
                 if (newestMsiLogFile != null)
                 {
-                    msiLogFileName = newestMsiLogFile.FullName;
+                    msiLogFileName = CreateLogFileName(newestMsiLogFile.FullName);
                 }
                 else
                 {
@@ -246,7 +246,7 @@ namespace Mimera.Common.Installation
             LogFile.AddIgnoreMethodName("LogToMsiLogFile"); // always ignore this method
             var methodName = LogFile.GetTheMethodName(1);
 
-            var messageToBeLogged = "";
+            var messageToBeLogged = message;
             if (string.IsNullOrEmpty(methodName) == false)
             {
                 messageToBeLogged = methodName + ": " + message;

@@ -154,10 +154,10 @@ namespace Mimera.Common.Installation.Tests
         [Fact]
         public void LoggingStepArgumentsNameTheReportOnlyWhenGiven()
         {
-            Assert.Equal("-LOGFILENAME \"m.log\" -TARGETDIR \"/var/log\" -REPORT_FILE_NAME r.txt -MSI_CA_DATA_FILE_NAME \"ca.xml\" " +
+            Assert.Equal("-LOGFILENAME \"m.log\" -TARGETDIR \"/var/log\" -REPORT_FILE_NAME \"r.txt\" -MSI_CA_DATA_FILE_NAME \"ca.xml\" " +
                 "-INSTALLMODE Full -MSI_PROCESS_PID \"42\"",
                 CommandLineArgumentHandler.CreateCpLgfArgument("m.log", "/var/log", "r.txt", "ca.xml", " ", "Full", 42));
-            Assert.Equal("-LOGFILENAME \"m.log\" -TARGETDIR \"/var/log\" -REPORT_FILE_NAME r.txt -MSI_CA_DATA_FILE_NAME \"ca.xml\" " +
+            Assert.Equal("-LOGFILENAME \"m.log\" -TARGETDIR \"/var/log\" -REPORT_FILE_NAME \"r.txt\" -MSI_CA_DATA_FILE_NAME \"ca.xml\" " +
                 "-INSTALLATION_REPORT_FILE_NAME \"report.html\" -INSTALLMODE Full -MSI_PROCESS_PID \"42\"",
                 CommandLineArgumentHandler.CreateCpLgfArgument("m.log", "/var/log", "r.txt", "ca.xml", "report.html", "Full", 42));
         }

@@ -150,19 +150,21 @@ namespace Mimera.Common.Installation.Tests
             LogFile.Out("after init");
             Assert.Contains("after init", File.ReadAllText(Path.Combine(mFolder.Path, "MSI1a_ext.log")));
 
-            // A bare file name falls back to the newest MSI*.log in the temp folder, as it is.
-            string newest = Path.Combine(Path.GetTempPath(), "MSI" + Guid.NewGuid().ToString("N") + ".log");
-            File.WriteAllText(newest, "");
-            File.SetLastWriteTimeUtc(newest, DateTime.UtcNow.AddDays(1));
+            // A bare file name falls back to the newest MSI*.log in the temp folder, with _ext.
+            string newest = Path.Combine(Path.GetTempPath(), "MSI" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(newest + ".log", "");
+            File.SetLastWriteTimeUtc(newest + ".log", DateTime.UtcNow.AddDays(1));
             try
             {
                 mHandler.MsiSetPropertyMsiProcessOnly(mSession, "MsiLogFileLocation", "setup.log");
                 mHandler.InitLogger(mSession, mFolder.Path);
-                Assert.Contains("msiLogFileName was empty, msiLogFileName = " + newest, File.ReadAllText(newest));
+                Assert.Contains("msiLogFileName was empty, msiLogFileName = " + newest + "_ext.log", File.ReadAllText(newest + "_ext.log"));
+                Assert.Equal("", File.ReadAllText(newest + ".log"));
             }
             finally
             {
-                File.Delete(newest);
+                File.Delete(newest + ".log");
+                File.Delete(newest + "_ext.log");
             }
         }
 
