@@ -710,13 +710,13 @@ namespace Mimera.Common.Installation.SoftwareSpecific
         /// </summary>
         public static string GetKeyValueFromUNICORNSupportServiceConfigFile(string theKey, string installDir)
         {
-            string lUnicornSupportServericeConfigFileName = GetUNICORNSupportServiceConfigFile(installDir);
-            if (string.IsNullOrEmpty(lUnicornSupportServericeConfigFileName))
+            string lUnicornSupportServiceConfigFileName = GetUNICORNSupportServiceConfigFile(installDir);
+            if (string.IsNullOrEmpty(lUnicornSupportServiceConfigFileName))
             {
                 return string.Empty;
             }
 
-            return GetKeyValueFromConfigFile(theKey, lUnicornSupportServericeConfigFileName);
+            return GetKeyValueFromConfigFile(theKey, lUnicornSupportServiceConfigFileName);
         }
 
         /// <summary>
@@ -1283,9 +1283,9 @@ namespace Mimera.Common.Installation.SoftwareSpecific
             {
                 throw new DirectoryNotFoundException(@"Directory '" + installDir + "' not found");
             }
-            string lBinFile = Path.Combine(installDir, UNICORNBinFolder);
+            string lBinFolder = Path.Combine(installDir, UNICORNBinFolder);
 
-            if (!File.Exists(Path.Combine(lBinFile, "LSGateway.exe")))
+            if (!File.Exists(Path.Combine(lBinFolder, "LSGateway.exe")))
             {
                 if (File.Exists(Path.Combine(installDir, "LSGateway.exe")))
                 {
@@ -1293,7 +1293,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                 }
                 throw new ArgumentException(@"Could not find UNICORN files in directory: " + installDir);
             }
-            return lBinFile;
+            return lBinFolder;
         }
 
         /// <summary>
@@ -1825,7 +1825,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
         /// </summary>
         public static void RemoveAppSettingsKeyFromConfigFile(string file, string theKey)
         {
-            XmlDocument _doc = new XmlDocument() { XmlResolver = null };
+            XmlDocument lDoc = new XmlDocument() { XmlResolver = null };
             File.SetAttributes(file, FileAttributes.Normal);
             FileStream lFileReader = new FileStream(file, FileMode.Open);
             XmlReaderSettings lSettings = new XmlReaderSettings() { XmlResolver = null };
@@ -1833,7 +1833,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
             XmlReader lReader = XmlReader.Create(lFileReader, lSettings);
             try
             {
-                _doc.Load(lReader);
+                lDoc.Load(lReader);
             }
             finally
             {
@@ -1843,7 +1843,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                 lFileReader.Dispose();
             }
 
-            XmlNodeList nodeList = _doc.SelectNodes("/configuration/appSettings/add[@key='" + theKey + "']");
+            XmlNodeList nodeList = lDoc.SelectNodes("/configuration/appSettings/add[@key='" + theKey + "']");
 
             if (nodeList != null && nodeList.Count > 0)
             {
@@ -1861,7 +1861,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
             {
                 return;
             }
-            _doc.Save(file);
+            lDoc.Save(file);
         }
 
         /// <summary>
