@@ -306,7 +306,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                             encryptedHash = packageRow.EncryptedHash;
                         }
 
-                        // Add the data to the merged datasetset:
+                        // Add the data to the merged dataset:
                         var newInstallationPackageRow = mergedInstallationPackageInfo.InstallationPackage.AddInstallationPackageRow(
                                                                                                 packageRow.PackageName,
                                                                                                 packageFileName,
@@ -443,8 +443,6 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                     packageType = string.Empty;
                 }
 
-                string encryptedHash =  installationPackage.EncryptedHash;
-
                 var installationPackageRow = installationPackageInfo.InstallationPackage
                                             .AddInstallationPackageRow(
                                                 installationPackage.PackageName,
@@ -470,7 +468,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                                                 installationPackage.MaxDownloadWaitTime,
                                                 installationPackage.PackageIntegrityCheckFileName,
                                                 packageType,
-                                                encryptedHash,
+                                                installationPackage.EncryptedHash,
                                                 installationPackage.CommitId,
                                                 installationPackage.WaitForWuProcesses,
                                                 installationPackage.UpgradeCode
@@ -710,12 +708,12 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                 foreach (DataSets.InstallationPackageInfo.InstallationPackageRow packageRow in installationPackageInfo.InstallationPackage.Rows)
                 {
                     Version rtuVersionToCompare = ReadRtuVersionToCompare(packageRow);
-                    Version version = ReadRtuVersion(packageRow);
+                    Version version = ReadVersion(packageRow);
 
                     ConditionTypes.InstallationPackageRtuVersionComparison rtuVersionComparison = ConditionTypes.InstallationPackageRtuVersionComparison.Unknown;
                     if (!packageRow.IsRtuVersionComparisonNull())
                     {
-                        rtuVersionComparison = ParseRtuVersionCondition(packageRow.RtuVersionComparison);
+                        rtuVersionComparison = ParseRtuVersionComparison(packageRow.RtuVersionComparison);
                     }
 
                     string packageDependencies = string.Empty;
@@ -784,10 +782,10 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                         maxUninstallWaitTime = packageRow.MaxUninstallWaitTime;
                     }
 
-                    string packageVersionFileName = string.Empty;
+                    string packageFileName = string.Empty;
                     if (!packageRow.IsPackageFileNameNull())
                     {
-                        packageVersionFileName = packageRow.PackageFileName;
+                        packageFileName = packageRow.PackageFileName;
                     }
 
                     string productKey = string.Empty;
@@ -861,7 +859,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
 
                     data = new InstallationPackageData(
                                                 packageRow.PackageName,
-                                                packageVersionFileName,
+                                                packageFileName,
                                                 productKey,
                                                 version,
                                                 installerFileName,
@@ -896,7 +894,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
 
                     // The package file name is taken relative to the folder that holds the
                     // descriptor. An empty name gives the folder itself.
-                    data.PackageFileFullName = Path.Combine(installationPackagePath, packageVersionFileName);
+                    data.PackageFileFullName = Path.Combine(installationPackagePath, packageFileName);
 
                     ReadFileConditions(packageRow, data);
                     ReadRegistryConditions(packageRow, data);
@@ -983,7 +981,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
             return retVal;
         }
 
-        private static Version ReadRtuVersion(DataSets.InstallationPackageInfo.InstallationPackageRow packageRow)
+        private static Version ReadVersion(DataSets.InstallationPackageInfo.InstallationPackageRow packageRow)
         {
             Version retVal = null;
 
@@ -1161,7 +1159,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
         /// or Default, case-insensitively, and never throw. Enum.TryParse also accepts numeric
         /// strings, even ones that match no named value.
         /// </summary>
-        private static ConditionTypes.InstallationPackageRtuVersionComparison ParseRtuVersionCondition(string value)
+        private static ConditionTypes.InstallationPackageRtuVersionComparison ParseRtuVersionComparison(string value)
         {
             ConditionTypes.InstallationPackageRtuVersionComparison retVal = ConditionTypes.InstallationPackageRtuVersionComparison.Unknown;
 
