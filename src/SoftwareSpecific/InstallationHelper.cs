@@ -20,13 +20,13 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                 // If the lookup throws, control goes to the catch block and then falls through to
                 // the not-installed tail. That tail resets both out values, so callers never see a
                 // half-filled result.
-                installedVersion = InstallationUtilities.GetInstalledVersion("{0351F408-4F96-4EF7-923B-771942F242AB}", true);
+                installedVersion = InstallationUtilities.GetInstalledVersion(DeploymentHandler.MimeraLicenseServerProductKey, true);
                 if (installedVersion != null)
                 {
                     // The location comes straight from the installer data and is not checked on
                     // disk here, unlike the *InstallDir methods below. It may therefore be empty
                     // or point to a folder that no longer exists.
-                    installDir = InstallationUtilities.GetInstalledInstallLocation("{0351F408-4F96-4EF7-923B-771942F242AB}");
+                    installDir = InstallationUtilities.GetInstalledInstallLocation(DeploymentHandler.MimeraLicenseServerProductKey);
                     return true;
                 }
             }
@@ -51,10 +51,10 @@ namespace Mimera.Common.Installation.SoftwareSpecific
             {
                 LogFile.Out("Check for Contoso Labs License Server installation");
 
-                installedVersion = InstallationUtilities.GetInstalledVersion("{50816BA9-AD0A-433B-83A6-B619CE5EC8A9}", true);
+                installedVersion = InstallationUtilities.GetInstalledVersion(DeploymentHandler.GeLicenseServerProductKey, true);
                 if (installedVersion != null)
                 {
-                    installDir = InstallationUtilities.GetInstalledInstallLocation("{50816BA9-AD0A-433B-83A6-B619CE5EC8A9}");
+                    installDir = InstallationUtilities.GetInstalledInstallLocation(DeploymentHandler.GeLicenseServerProductKey);
                     return true;
                 }
             }
@@ -137,7 +137,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
         /// </summary>
         public static string GetOpcServerInstallDir()
         {
-            var productCode = InstallationUtilities.GetProductCodeFromUpgradeCode("{93EDB33F-3B10-430B-AEDA-C42BC9F5FF18}");
+            var productCode = InstallationUtilities.GetProductCodeFromUpgradeCode(DeploymentHandler.OpcServerUpgradeCode);
             var installedVersion = InstallationUtilities.GetInstalledVersion(productCode);
             if(installedVersion!=null)
             {
@@ -156,7 +156,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
         /// </summary>
         public static string GetOpcExportTagToolInstallDir()
         {
-            var productCode = InstallationUtilities.GetProductCodeFromUpgradeCode("{E670F191-56F9-4F37-A12C-9A303919D3D1}");
+            var productCode = InstallationUtilities.GetProductCodeFromUpgradeCode(DeploymentHandler.OpcExportTagToolUpgradeCode);
             var installedVersion = InstallationUtilities.GetInstalledVersion(productCode);
             if (installedVersion != null)
             {
@@ -432,7 +432,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
         /// </summary>
         public static string GetCplInstallDir()
         {
-            var productCode = InstallationUtilities.GetProductCodeFromUpgradeCode("{D1EDAEDB-FCE8-44AC-A373-CBDD10304CEB}");
+            var productCode = InstallationUtilities.GetProductCodeFromUpgradeCode(DeploymentHandler.UnicornControlPanelUpgradeCode);
             var installedVersion = InstallationUtilities.GetInstalledVersion(productCode);
             if (installedVersion != null)
             {
@@ -574,8 +574,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
                         {
                             // The folder holding the executable is returned, not the executable
                             // path itself.
-                            var directory = new FileInfo(path).DirectoryName;
-                            return directory;
+                            return new FileInfo(path).DirectoryName;
                         }
                     }
                 }
@@ -596,7 +595,7 @@ namespace Mimera.Common.Installation.SoftwareSpecific
         /// </summary>
         public static string GetAktaSoftSimulatorInstallDir()
         {
-            var productCode = InstallationUtilities.GetProductCodeFromUpgradeCode("{A01F2CAE-3A36-443F-BA0B-2F2671915F32}");
+            var productCode = InstallationUtilities.GetProductCodeFromUpgradeCode(DeploymentHandler.AktaSoftSimulatorUpgradeCode);
             var installedVersion = InstallationUtilities.GetInstalledVersion(productCode);
             if (installedVersion != null)
             {
