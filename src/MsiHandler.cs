@@ -555,18 +555,18 @@ namespace Mimera.Common.Installation
         {
             // The folder is shared by all users and keyed by product code and version, e.g.
             // "...\Mimera\MsiHandler\<code> 1.0.0".
-            var logFile = Path.Combine(
+            var dataFolder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Mimera",
                 "MsiHandler", productCode + " " + productVersion);
             // Created on every lookup, so even the delete and file name paths leave the folder in
             // place before using it.
-            if (Directory.Exists(logFile) == false)
+            if (Directory.Exists(dataFolder) == false)
             {
-                Directory.CreateDirectory(logFile);
+                Directory.CreateDirectory(dataFolder);
             }
 
-            return logFile;
+            return dataFolder;
         }
 
         /// <summary>
