@@ -238,7 +238,7 @@ namespace Mimera.Common.Installation
 
                         // The root is taken as the first self-issued element, where Issuer equals
                         // Subject.
-                        X509ChainElement rootCert = chain.ChainElements.Cast<X509ChainElement>().AsEnumerable().FirstOrDefault(x => x.Certificate.Issuer.Equals(x.Certificate.Subject));
+                        X509ChainElement rootCert = chain.ChainElements.Cast<X509ChainElement>().FirstOrDefault(x => x.Certificate.Issuer.Equals(x.Certificate.Subject));
                         if (rootCert == null || rootCert.Certificate == null)
                         {
                             errorMessages.AppendLine("No root cert found for: " + cert.Subject);
@@ -248,7 +248,7 @@ namespace Mimera.Common.Installation
                             // "CN=Inter" whose issuer is "CN=Root", the result is "CN=Root".
                             foreach (X509ChainElement element in chain.ChainElements)
                             {
-                                rootCert = chain.ChainElements.Cast<X509ChainElement>().AsEnumerable().FirstOrDefault(x => element.Certificate.Issuer.Equals(x.Certificate.Subject));
+                                rootCert = chain.ChainElements.Cast<X509ChainElement>().FirstOrDefault(x => element.Certificate.Issuer.Equals(x.Certificate.Subject));
                                 if (rootCert == null || rootCert.Certificate == null)
                                 {
                                     subject = element.Certificate.Issuer;

@@ -222,10 +222,10 @@ namespace Mimera.Common.Installation
             string installMode,
             int pid)
         {
-            string installation_report = string.Empty;
+            string installationReport = string.Empty;
             if (!System.String.IsNullOrWhiteSpace(installationReportFileName))
             {
-                installation_report = " -INSTALLATION_REPORT_FILE_NAME \"" + installationReportFileName + "\"";
+                installationReport = " -INSTALLATION_REPORT_FILE_NAME \"" + installationReportFileName + "\"";
             }
             // Example: ("m.log", "C:\L", "r.txt", "ca.dat", "", "Full", 42) gives -LOGFILENAME
             // "m.log" -TARGETDIR "C:\L" -REPORT_FILE_NAME "r.txt" -MSI_CA_DATA_FILE_NAME "ca.dat"
@@ -234,7 +234,7 @@ namespace Mimera.Common.Installation
                    + "-TARGETDIR \"" + logFolder + "\" "
                    + "-REPORT_FILE_NAME \"" + reportFileName + "\" "
                    + "-MSI_CA_DATA_FILE_NAME \"" + customActionDataFileName + "\""
-                   + installation_report + " "
+                   + installationReport + " "
                    + "-INSTALLMODE " + installMode + " "
                    + "-MSI_PROCESS_PID \"" + pid + "\"";
         }

@@ -201,7 +201,7 @@ namespace Mimera.Common.Installation
             try
             {
                 string command = GetCommandFullPath("netsh.exe");
-                string argument = $"http show urlacl";
+                string argument = "http show urlacl";
 
                 LogFile.Out($"Find URL binding: {command} {argument}");
 
@@ -252,7 +252,7 @@ namespace Mimera.Common.Installation
                     return false;
                 }
 
-                string argument = $"http del urlacl url=" + aBinding;
+                string argument = "http del urlacl url=" + aBinding;
                 string command = GetCommandFullPath("netsh.exe");
 
                 LogFile.Out($"Delete HTTPs binding: {command} {argument}");
@@ -292,7 +292,7 @@ namespace Mimera.Common.Installation
                     return false;
                 }
 
-                string argument = $"http add urlacl url=" + aBinding + " user=\"" + user + "\"";
+                string argument = "http add urlacl url=" + aBinding + " user=\"" + user + "\"";
                 string command = GetCommandFullPath("netsh.exe");
 
                 LogFile.Out($"Add HTTPs binding: {command} {argument}");
@@ -368,7 +368,7 @@ namespace Mimera.Common.Installation
                 // there.
                 string certstorename = "MY";
 
-                string argument = $"http add sslcert ipport=" +
+                string argument = "http add sslcert ipport=" +
                                                       ipaddress + ":" + port.ToString() +
                                                       " certhash=" + certHash +
                                                       " appid=" + appid +
@@ -408,7 +408,7 @@ namespace Mimera.Common.Installation
             {
                 // Takes only the port, because the binding is always added with 0.0.0.0. An int
                 // cannot break the argument line, so no character check is needed.
-                string argument = $"http del sslcert ipport=0.0.0.0:" + port.ToString();
+                string argument = "http del sslcert ipport=0.0.0.0:" + port.ToString();
                 string command = GetCommandFullPath("netsh.exe");
 
                 LogFile.Out($"Remove certificated binding: {command} {argument}");
