@@ -6,7 +6,7 @@ using Xunit;
 namespace Mimera.Common.Installation.Tests
 {
     /// <summary>
-    /// DeploymentHandler's config file jobs on a temporary install folder.
+    /// DeploymentHandler's config file handling on a temporary install folder.
     /// </summary>
     public class ConfigFileTests : IDisposable
     {
